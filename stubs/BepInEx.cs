@@ -190,9 +190,9 @@ namespace BepInEx.Configuration
         public ConfigFile(string configPath)
         {
             path = configPath;
-            if (!System.IO.File.Exists(path)) return;
+            if (!File.Exists(path)) return;
             string section = "";
-            foreach (string raw in System.IO.File.ReadAllLines(path))
+            foreach (string raw in File.ReadAllLines(path))
             {
                 string line = raw.Trim();
                 int equals = line.IndexOf('=');
@@ -236,7 +236,7 @@ namespace BepInEx.Configuration
                 text.AppendLine();
             }
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            System.IO.File.WriteAllText(path, text.ToString());
+            File.WriteAllText(path, text.ToString());
         }
     }
 }
