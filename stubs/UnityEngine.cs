@@ -181,8 +181,7 @@ namespace UnityEngine
         public void Render()
         {
             onPreCull?.Invoke(this);
-            foreach (var behaviour in gameObject.Behaviours.ToArray())
-                if (behaviour.isActiveAndEnabled) behaviour.Send("OnPreCull");
+            Engine.SendAll(gameObject.Behaviours, "OnPreCull");
             var text = new StringBuilder(Invariant($"draw {name}: {RenderSettings.Describe()}, far clip {farClipPlane}"));
             foreach (var light in live.OfType<Light>())
                 if (light.isActiveAndEnabled) text.Append(", light ").Append(light.ToString());
@@ -284,17 +283,20 @@ namespace UnityEngine
         {
             Printed.Clear();
             Input.pressed = new HashSet<KeyCode>(keys);
-            SendAll("Update");
+            SendAll(Behaviour.live, "Update");
             foreach (var camera in Behaviour.live.OfType<Camera>().ToArray())
                 if (camera.isActiveAndEnabled) camera.Render();
-            SendAll("OnGUI");
+            SendAll(Behaviour.live, "OnGUI");
             Input.pressed.Clear();
             Time.unscaledTime += 1f;
         }
 
-        private static void SendAll(string message)
+        /// <summary>
+        /// Sends the message to each of the behaviours that is enabled when its turn comes.
+        /// </summary>
+        internal static void SendAll(IEnumerable<Behaviour> behaviours, string message)
         {
-            foreach (var behaviour in Behaviour.live.ToArray())
+            foreach (var behaviour in behaviours.ToArray())
                 if (behaviour.isActiveAndEnabled) behaviour.Send(message);
         }
     }

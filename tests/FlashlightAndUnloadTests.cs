@@ -116,7 +116,7 @@ namespace ShaderEdit.Tests
 
             UnityEngine.Object.Destroy(plugin);
 
-            Assert.DoesNotContain(Harmony.GetAllPatchedMethods(), m => Harmony.GetPatchInfo(m).Owners.Contains("local.repo.playervieweffects.fog-render-order"));
+            Assert.Empty(PatchedByPlugin());
             Assert.Contains("draw Main Camera: fog on Linear 20/60 density 0.02, far clip 100, light Spot 50 deg range 10", Frame());
             CrouchFrame();
             Assert.False(Spotlight.enabled);

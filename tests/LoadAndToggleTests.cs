@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using HarmonyLib;
 using UnityEngine;
 using Xunit;
 
@@ -21,9 +20,7 @@ namespace ShaderEdit.Tests
             foreach (string key in new[] { "\nMode =", "EnableCycleKey", "CycleKey", "Grain" })
                 Assert.DoesNotContain(key, cfg);
             Assert.Contains("[Info: ShaderEdit] ShaderEdit 1.1.0 loaded.", Engine.Printed);
-            var patched = Harmony.GetAllPatchedMethods()
-                .Where(m => Harmony.GetPatchInfo(m).Owners.Contains("local.repo.playervieweffects.fog-render-order"))
-                .Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n);
+            var patched = PatchedByPlugin().Select(m => m.DeclaringType.Name + "." + m.Name).OrderBy(n => n);
             Assert.Equal(new[] { "FlashlightController.Update", "PostProcessLayer.OnPreCull", "PostProcessManager.UpdateSettings" }, patched);
         }
 

@@ -1,6 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Reflection;
 using BepInEx;
+using HarmonyLib;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using Xunit;
@@ -45,6 +49,12 @@ namespace ShaderEdit.Tests
             Engine.RunFrame(keys);
             return string.Join("\n", Engine.Printed);
         }
+
+        /// <summary>
+        /// The methods patched under the plug-in's Harmony id.
+        /// </summary>
+        protected static IEnumerable<MethodBase> PatchedByPlugin() =>
+            Harmony.GetAllPatchedMethods().Where(m => Harmony.GetPatchInfo(m).Owners.Contains("local.repo.playervieweffects.fog-render-order"));
 
         public void Dispose()
         {
