@@ -304,7 +304,7 @@ namespace ShaderEdit
             /// Active scene handle, which FogRenderOverride.End compares so fog is not restored
             /// across a scene change.
             /// </summary>
-            public int SceneToken { get { return (int)SceneManager.GetActiveScene().handle; } }
+            public int SceneToken { get { return SceneManager.GetActiveScene().handle; } }
             /// <summary>
             /// Unity's bool conversion is false for a destroyed camera.
             /// </summary>
