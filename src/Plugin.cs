@@ -43,7 +43,7 @@ namespace ShaderEdit
         private string lastFogDiagnostic;
 
         private readonly FogRenderOverride fogOverride = new FogRenderOverride();
-        private readonly FlashlightRenderOverride flashlight = new FlashlightRenderOverride();
+        private readonly FlashlightRenderOverride flashlightOverride = new FlashlightRenderOverride();
         private void Awake()
         {
             settings = new ModSettings(Config);
@@ -153,7 +153,7 @@ namespace ShaderEdit
             // Remove a stale snapshot if Unity skips a callback during an
             // unusual active-camera transition, for example a world swap.
             fogOverride.End();
-            flashlight.Reset();
+            flashlightOverride.Reset();
             if (settings == null) return;
             // The flag is changed through the config entry, so the toggle follows the config's
             // save setting like any other change.
@@ -169,7 +169,7 @@ namespace ShaderEdit
         private void BeforeCameraRender(Camera camera)
         {
             // Runs for every camera; the flashlight override itself filters to the main camera.
-            flashlight.Begin(camera, settings);
+            flashlightOverride.Begin(camera, settings);
             // Post Processing normally performs the early pass from its own
             // OnPreCull hook. Use this global callback only as a fallback for
             // a camera without an active post-processing layer.
@@ -268,7 +268,7 @@ namespace ShaderEdit
         {
             // Flashlight End ignores cameras it did not start, and fog is ended only for the
             // camera the environment wraps.
-            flashlight.End(camera, settings);
+            flashlightOverride.End(camera, settings);
             if (fogEnvironment != null && fogEnvironment.Camera == camera) fogOverride.End();
         }
 
@@ -284,7 +284,7 @@ namespace ShaderEdit
             // component stops.
             Camera.onPreCull -= BeforeCameraRender;
             Camera.onPostRender -= AfterCameraRender;
-            flashlight.Reset();
+            flashlightOverride.Reset();
             fogOverride.End();
         }
 
