@@ -122,8 +122,7 @@ namespace ShaderEdit
         internal static bool StowForCrouch(bool crouching, FlashlightController controller, ModSettings settings)
         {
             if (!crouching || settings == null || !settings.Enabled.Value || !settings.KeepOnWhileCrouching.Value) return crouching;
-            var player = PlayerController.instance;
-            return !IsLocalFirstPerson(controller) || !player;
+            return !IsLocalFirstPerson(controller) || !PlayerController.instance;
         }
 
         /// <summary>
